@@ -363,11 +363,16 @@ namespace WindowsApplication
             
             // Get a list of printers that are available to the computer.
             //    and cache their information
+            //    (Mono keeps each printer's settings until InstalledPrinters is read again, and lets PrinterSettings share
+            //     one PaperSourceCollection: read it before the PrintDocument so that every printer is loaded anew, and keep a copy)
+            PrinterSettings.StringCollection reloaded = PrinterSettings.InstalledPrinters;
             PrintDocument pd = new PrintDocument();
             foreach (String printername in PrinterSettings.InstalledPrinters)
             {
                 pd.PrinterSettings.PrinterName = printername;
-                printerAndSources.Add(printername, pd.PrinterSettings.PaperSources);
+                PrinterSettings.PaperSourceCollection sources = new PrinterSettings.PaperSourceCollection(new PaperSource[0]);
+                foreach (PaperSource source in pd.PrinterSettings.PaperSources) sources.Add(source);
+                printerAndSources.Add(printername, sources);
 
                 if (queues != null)
                 {
