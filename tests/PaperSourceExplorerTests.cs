@@ -14,7 +14,7 @@ using Explorer = WindowsApplication.PaperSourceExplorer;
 // in "Room 101"; Basement_Copier). The settings file lies in a folder of the run's own, never the user's.
 public class PaperSourceExplorerTests : IDisposable
 {
-    private static readonly string home = Path.Combine(Path.GetTempPath(), "papersource-tests-" + Process.GetCurrentProcess().Id);
+    private static readonly string home = Path.Combine(Path.GetTempPath(), "papersource-tests");
     private static readonly string prints = "/var/tmp/papersource-prints/Office_Laser.ps";
     private readonly List<Form> forms = new List<Form>();
 
@@ -58,9 +58,14 @@ public class PaperSourceExplorerTests : IDisposable
         return form;
     }
 
+    private static IEnumerable<TreeNode> Printers(Explorer form)
+    {
+        return Field<TreeView>(form, "printersTree").Nodes.Cast<TreeNode>();
+    }
+
     private static TreeNode Printer(Explorer form, string text)
     {
-        return Field<TreeView>(form, "printersTree").Nodes.Cast<TreeNode>().Single(node => node.Text == text);
+        return Printers(form).Single(node => node.Text == text);
     }
 
     private static string[] Texts(TreeNode node)
@@ -93,7 +98,7 @@ public class PaperSourceExplorerTests : IDisposable
     }
 
     [Fact]
-    public void Refresh_ShowsPrintersAddedAndRemovedSinceTheStart()
+    public void Refresh_ShowsPrintersAddedAndRemovedAndEachPrintersOwnBins()
     {
         Explorer form = Open();
         try
@@ -107,7 +112,23 @@ public class PaperSourceExplorerTests : IDisposable
             Run("lpadmin", "-x Refresh_Test");
         }
         Field<ToolStripMenuItem>(form, "refreshToolStripMenuItem1").PerformClick();
-        Assert.Equal(new[] { "Basement_Copier", "Office_Laser" }, Field<TreeView>(form, "printersTree").Nodes.Cast<TreeNode>().Select(node => node.Text).OrderBy(text => text));
+        Assert.Equal(new[] { "Basement_Copier", "Office_Laser" }, Printers(form).Select(node => node.Text).OrderBy(text => text));
+
+        // The first listed printer made the default, so that a refresh reads it first, Mono's print dialog lists the
+        // printers and then chooses another one
+        string first = PrinterSettings.InstalledPrinters[0];
+        try
+        {
+            Run("lpadmin", "-d " + first);
+            PrinterSettings.StringCollection listed = PrinterSettings.InstalledPrinters;
+            new PrintDocument().PrinterSettings.PrinterName = first == "Office_Laser" ? "Basement_Copier" : "Office_Laser";
+            Field<ToolStripMenuItem>(form, "refreshToolStripMenuItem1").PerformClick();
+        }
+        finally
+        {
+            Run("lpadmin", "-d Office_Laser");
+        }
+        Assert.Equal(first == "Office_Laser" ? "\"Automatically Select\" (Custom) BinNr.:257" : "\"Main Tray\" (Custom) BinNr.:257", Printer(form, first).Nodes[0].Text);
     }
 
     [Fact]

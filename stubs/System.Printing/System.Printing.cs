@@ -71,7 +71,10 @@ namespace System.Printing
                 {
                     case "InputSlot": capabilities.InputBinCapability.Add(new InputBin(keyword)); break;
                     case "MediaType": capabilities.PageMediaTypeCapability.Add(new PageMediaType(keyword)); break;
-                    default: capabilities.PageMediaSizeCapability.Add(new PageMediaSize(keyword + " (" + string.Join(" x ", choice.Groups[3].Value.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)) + ")")); break;
+                    default:
+                        string[] dimension = choice.Groups[3].Value.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                        capabilities.PageMediaSizeCapability.Add(new PageMediaSize(keyword + " (" + string.Join(" x ", dimension) + ")"));
+                        break;
                 }
             }
             File.Delete(ppd);
