@@ -231,6 +231,7 @@ public class PaperSourceExplorerTests : IDisposable
     {
         string folder = Path.Combine(home, "updates");
         string start = Environment.CurrentDirectory;
+        if (Directory.Exists(folder)) Directory.Delete(folder, true);
         Directory.CreateDirectory(folder);
         Environment.CurrentDirectory = folder;
         try
