@@ -114,8 +114,8 @@ public class PaperSourceExplorerTests : IDisposable
         Field<ToolStripMenuItem>(form, "refreshToolStripMenuItem1").PerformClick();
         Assert.Equal(new[] { "Basement_Copier", "Office_Laser" }, Printers(form).Select(node => node.Text).OrderBy(text => text));
 
-        // The first listed printer made the default, so that a refresh reads it first, Mono's print dialog lists the
-        // printers and then chooses another one
+        // With the first listed printer the default (a refresh reads it first), as Mono's print dialog does: list the
+        // printers, then choose another one; the refresh still shows the default's own bins
         string first = PrinterSettings.InstalledPrinters[0];
         try
         {
