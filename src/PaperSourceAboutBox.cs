@@ -15,10 +15,10 @@ namespace WindowsApplication
         public PaperSourceAboutBox()
         {
             InitializeComponent();
-            AssemblyName assembly = Assembly.GetExecutingAssembly().GetName();
-            this.Text = "About " + assembly.Name;
-            labelProductName.Text = ((AssemblyProductAttribute)Attribute.GetCustomAttribute(Assembly.GetExecutingAssembly(), typeof(AssemblyProductAttribute))).Product;
-            labelVersion.Text = "Version " + assembly.Version;
+            Assembly assembly = Assembly.GetExecutingAssembly();
+            this.Text = "About " + assembly.GetName().Name;
+            labelProductName.Text = ((AssemblyProductAttribute)Attribute.GetCustomAttribute(assembly, typeof(AssemblyProductAttribute))).Product;
+            labelVersion.Text = "Version " + assembly.GetName().Version;
         }
 
         protected override void Dispose(bool disposing)
