@@ -420,6 +420,7 @@ namespace WindowsApplication
                                                 && !thisQueue.Location.Equals("")
                                                ? LOCATION_LEFT + thisQueue.Location + LOCATION_RIGHT
                                                : ""));
+                printerNode.Name = printername;
 
                 capabilities = null;
                 knownPaperSources = new List<String>();
@@ -676,7 +677,9 @@ namespace WindowsApplication
         private void printBinInfoPages()
         {
             bool printselected = printDialog1.PrinterSettings.PrintRange == PrintRange.Selection;
-            string printselectedPath = printersTree.SelectedNode != null ? printersTree.SelectedNode.FullPath : "";
+            TreeNode printselectedNode = printersTree.SelectedNode;
+            while (printselectedNode != null && printselectedNode.Parent != null) printselectedNode = printselectedNode.Parent;
+            string printselectedPath = printselectedNode != null ? printselectedNode.Name : "";
 
             outputdata = new List<string>();
             PrintDocument pd = new PrintDocument();

@@ -177,6 +177,11 @@ public class PaperSourceExplorerTests : IDisposable
         Assert.Contains("<Cassette>", selection);
         Assert.DoesNotContain("Basement_Copier", selection);
 
+        // a bin node's printer, with its location shown
+        Item(form, "displayPrinterLocation").PerformClick();
+        Field<TreeView>(form, "printersTree").SelectedNode = Printer(form, "Office_Laser [Loc.:Room 101]").Nodes[2];
+        Assert.Contains("\"Tray 2\"", PrintedText(form, PrintRange.Selection));
+
         string all = PrintedText(form, PrintRange.AllPages);
         Assert.Contains("<Cassette>", all);
         Assert.Contains("Basement_Copier", all);
