@@ -398,7 +398,7 @@ namespace WindowsApplication
 		    PrintQueue thisQueue;
 		    PrintCapabilities capabilities;
 		    List<String> knownPaperSources;
-            TreeNode cadNode;
+            TreeNode captionNode;
             int rawnumber;
 
             foreach (String printername in printerAndSources.Keys)
@@ -430,10 +430,10 @@ namespace WindowsApplication
                     capabilities = thisQueue.GetPrintCapabilities();
                 }
                 
-                cadNode = null;
+                captionNode = null;
                 for (int i = 0; i <= (displayHiddenTraysToolStripMenuItem.Checked ? 1 : 0); i++)
                 {
-                    if (i == 1) cadNode = new TreeNode(HIDDEN_BINS_CAPTION);
+                    if (i == 1) captionNode = new TreeNode(HIDDEN_BINS_CAPTION);
                     PrinterSettings.PaperSourceCollection sources = null;
                     if (printerAndSources.TryGetValue(printername, out sources))
                     {
@@ -463,16 +463,16 @@ namespace WindowsApplication
                             }
                             if (inputtray == false && i == 1)
                             {
-                                cadNode.Nodes.Add(binNode);
+                                captionNode.Nodes.Add(binNode);
                             }
                         }
 
-                        if (cadNode != null && cadNode.Nodes.Count != 0)
+                        if (captionNode != null && captionNode.Nodes.Count != 0)
                         {
-                            printerNode.Nodes.Add(cadNode);
+                            printerNode.Nodes.Add(captionNode);
                             if (optionExpandAllNodesToolStripMenuItem.Checked)
                             {
-                                cadNode.Expand();
+                                captionNode.Expand();
                             }
                         }
                     }
@@ -484,21 +484,21 @@ namespace WindowsApplication
 
                 if (capabilities != null && displayUnrecognizedRuntimetraysToolStripMenuItem.Checked)
                 {
-                    cadNode = new TreeNode(UNRECOGNIZED_BINS_CAPTION);
+                    captionNode = new TreeNode(UNRECOGNIZED_BINS_CAPTION);
                     foreach (InputBin bin in capabilities.InputBinCapability)
                     {
                         if (knownPaperSources.IndexOf(bin.ToString()) == -1)
                         {
-                            cadNode.Nodes.Add(new TreeNode(UNRECOGNIZED_BINS_LEFT + bin.ToString() + UNRECOGNIZED_BINS_RIGHT));
+                            captionNode.Nodes.Add(new TreeNode(UNRECOGNIZED_BINS_LEFT + bin.ToString() + UNRECOGNIZED_BINS_RIGHT));
                         }
                     }
                     
-                    if (cadNode != null && cadNode.Nodes.Count != 0)
+                    if (captionNode != null && captionNode.Nodes.Count != 0)
                     {
-                        printerNode.Nodes.Add(cadNode);
+                        printerNode.Nodes.Add(captionNode);
                         if (optionExpandAllNodesToolStripMenuItem.Checked)
                         {
-                            cadNode.Expand();
+                            captionNode.Expand();
                             printerNode.Expand();
                         }
                     }
@@ -506,7 +506,7 @@ namespace WindowsApplication
 
                 if (capabilities != null)
                 {
-                    cadNode = new TreeNode(OTHER_INFORMATION_CAPTION);
+                    captionNode = new TreeNode(OTHER_INFORMATION_CAPTION);
                     if (displayAvailableMediaAndSizesToolStripMenuItem.Checked)
                     {
                         TreeNode subNode = new TreeNode(MEDIA_AND_SIZES_CAPTION);
@@ -514,7 +514,7 @@ namespace WindowsApplication
                         {
                             subNode.Nodes.Add(size.ToString());
                         }
-                        if (subNode.Nodes.Count > 0) cadNode.Nodes.Add(subNode);
+                        if (subNode.Nodes.Count > 0) captionNode.Nodes.Add(subNode);
                     }
                     if (displayMediatypesToolStripMenuItem.Checked)
                     {
@@ -523,12 +523,12 @@ namespace WindowsApplication
                         {
                             subNode.Nodes.Add(type.ToString());
                         }
-                        if (subNode.Nodes.Count > 0) cadNode.Nodes.Add(subNode);
+                        if (subNode.Nodes.Count > 0) captionNode.Nodes.Add(subNode);
                     }
-                    if (cadNode.Nodes.Count > 0) 
+                    if (captionNode.Nodes.Count > 0) 
                     {
-                        printerNode.Nodes.Add(cadNode);
-                        if (optionExpandAllNodesToolStripMenuItem.Checked) cadNode.Expand();
+                        printerNode.Nodes.Add(captionNode);
+                        if (optionExpandAllNodesToolStripMenuItem.Checked) captionNode.Expand();
                     }
 
                 }
@@ -689,7 +689,7 @@ namespace WindowsApplication
             int rawnumber;
             PrintCapabilities capabilities;
             List<String> knownPaperSources;
-            bool cadWritten;
+            bool captionWritten;
 
             foreach (String printername in printerAndSources.Keys)
             {
@@ -762,15 +762,15 @@ namespace WindowsApplication
 
                     if (capabilities != null && displayUnrecognizedRuntimetraysToolStripMenuItem.Checked)
                     {
-                        cadWritten = false;
+                        captionWritten = false;
                         foreach (InputBin bin in capabilities.InputBinCapability)
                         {
                             if (knownPaperSources.IndexOf(bin.ToString()) == -1)
                             {
-                                if (!cadWritten) 
+                                if (!captionWritten) 
                                 { 
                                     outputdata.Add("**2"); 
-                                    cadWritten = true; 
+                                    captionWritten = true; 
                                 }                                
                                 outputdata.Add(" " + UNRECOGNIZED_BINS_LEFT + bin.ToString() + UNRECOGNIZED_BINS_RIGHT);
                             }
@@ -780,13 +780,13 @@ namespace WindowsApplication
                     {
                         if (displayAvailableMediaAndSizesToolStripMenuItem.Checked)
                         {
-                            cadWritten = false;
+                            captionWritten = false;
                             foreach (PageMediaSize size in capabilities.PageMediaSizeCapability)
                             {
-                                if (!cadWritten) 
+                                if (!captionWritten) 
                                 { 
                                     outputdata.Add("**3"); 
-                                    cadWritten = true; 
+                                    captionWritten = true; 
                                 }
                                 string[] splits = size.ToString().Split(new String[] { " (" }, 2, StringSplitOptions.None);
                                 outputdata.Add(" " + splits[0] + "|(" + splits[1]);
@@ -794,13 +794,13 @@ namespace WindowsApplication
                         }
                         if (displayMediatypesToolStripMenuItem.Checked)
                         {
-                            cadWritten = false;
+                            captionWritten = false;
                             foreach (PageMediaType type in capabilities.PageMediaTypeCapability)
                             {
-                                if (!cadWritten) 
+                                if (!captionWritten) 
                                 { 
                                     outputdata.Add("**4"); 
-                                    cadWritten = true; 
+                                    captionWritten = true; 
                                 }
                                 outputdata.Add(" " + type.ToString());
                             }
