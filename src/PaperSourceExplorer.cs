@@ -67,7 +67,7 @@ namespace WindowsApplication
         private Font headerFont = new Font("Courier New", 9, FontStyle.Bold);
         private Font titleFont = new Font("Tahoma", 10, FontStyle.Bold);
         private List<string> headertext = new List<string>();
-        private List<int> headerwidt = new List<int>();
+        private List<int> headerwidth = new List<int>();
 
 	    public PaperSourceExplorer()
 	    {
@@ -839,35 +839,35 @@ namespace WindowsApplication
                     int headerformat = 0;
                     if (!int.TryParse(outputdata[outputcount].Substring(2), out headerformat)) continue;
                     headertext.Clear();
-                    headerwidt.Clear();
+                    headerwidth.Clear();
                     tableheader = false;
                     switch (headerformat)
                     {
                         case 0:
-                            headertext.Add(BINNR_NAME);        headerwidt.Add(60);
-                            headertext.Add(TRAYNAME_NAME);     headerwidt.Add(240);
-                            headertext.Add(TYPE_NAME);         headerwidt.Add(150);
+                            headertext.Add(BINNR_NAME);        headerwidth.Add(60);
+                            headertext.Add(TRAYNAME_NAME);     headerwidth.Add(240);
+                            headertext.Add(TYPE_NAME);         headerwidth.Add(150);
                             if (displayRuntimetrayToolStripMenuItem.Checked)
                             {
-                                headertext.Add("Runtime " + TRAYNAME_NAME); headerwidt.Add(150);
+                                headertext.Add("Runtime " + TRAYNAME_NAME); headerwidth.Add(150);
                             }
                             break;
                         case 1:
-                            headertext.Add(BINNR_NAME);                      headerwidt.Add(60);
+                            headertext.Add(BINNR_NAME);                      headerwidth.Add(60);
                             headertext.Add(HIDDEN_BINS_LEFT + TRAYNAME_NAME 
-                                           + HIDDEN_BINS_RIGHT);             headerwidt.Add(240);
-                            headertext.Add(TYPE_NAME);                       headerwidt.Add(150);
-                            headertext.Add("Hidden/Disabled Trays");         headerwidt.Add(150);
+                                           + HIDDEN_BINS_RIGHT);             headerwidth.Add(240);
+                            headertext.Add(TYPE_NAME);                       headerwidth.Add(150);
+                            headertext.Add("Hidden/Disabled Trays");         headerwidth.Add(150);
                             break;
                         case 2:
-                            headertext.Add("Unrecognized " + TRAYNAME_NAME); headerwidt.Add(240);
+                            headertext.Add("Unrecognized " + TRAYNAME_NAME); headerwidth.Add(240);
                             break;
                         case 3:
-                            headertext.Add("Medianame");                     headerwidt.Add(300);
-                            headertext.Add("Size");                          headerwidt.Add(300);
+                            headertext.Add("Medianame");                     headerwidth.Add(300);
+                            headertext.Add("Size");                          headerwidth.Add(300);
                             break;
                         case 4:
-                            headertext.Add("Mediatype");                     headerwidt.Add(240);
+                            headertext.Add("Mediatype");                     headerwidth.Add(240);
                             break;
                         default: break;
                     }
@@ -887,7 +887,7 @@ namespace WindowsApplication
                         for (int i = 0; i < headertext.Count; i++)
                         {
                             pageParameters.Graphics.DrawString(headertext[i], headerFont, Brushes.Black, xpos, ypos, new StringFormat());
-                            xpos += headerwidt[i];
+                            xpos += headerwidth[i];
                         }
                         ypos += headerFont.GetHeight(pageParameters.Graphics);
                         tableheader = true;
@@ -899,13 +899,13 @@ namespace WindowsApplication
                         string sub = substr[i];
                         pageParameters.Graphics.DrawString(sub, printFont, Brushes.Black, xpos, ypos, new StringFormat());
                         float thiswidth = 5 + pageParameters.Graphics.MeasureString(sub, printFont, int.MaxValue, new StringFormat()).Width;
-                        if (i < headerwidt.Count)
+                        if (i < headerwidth.Count)
                         {
-                            if (thiswidth > headerwidt[i]) xpos += thiswidth;
-                            else xpos += headerwidt[i];
+                            if (thiswidth > headerwidth[i]) xpos += thiswidth;
+                            else xpos += headerwidth[i];
                         }
-                        else if (thiswidth > headerwidt[headerwidt.Count - 1]) xpos += thiswidth;
-                        else xpos += headerwidt[headerwidt.Count - 1];
+                        else if (thiswidth > headerwidth[headerwidth.Count - 1]) xpos += thiswidth;
+                        else xpos += headerwidth[headerwidth.Count - 1];
                     }
                     ypos += printFont.GetHeight(pageParameters.Graphics);
                 }
