@@ -679,7 +679,7 @@ namespace WindowsApplication
             bool printselected = printDialog1.PrinterSettings.PrintRange == PrintRange.Selection;
             TreeNode printselectedNode = printersTree.SelectedNode;
             while (printselectedNode != null && printselectedNode.Parent != null) printselectedNode = printselectedNode.Parent;
-            string printselectedPath = printselectedNode != null ? printselectedNode.Name : "";
+            string printselectedName = printselectedNode != null ? printselectedNode.Name : "";
 
             outputdata = new List<string>();
             PrintDocument pd = new PrintDocument();
@@ -693,7 +693,7 @@ namespace WindowsApplication
 
             foreach (String printername in printerAndSources.Keys)
             {
-                if (!printselected || (printselected && printername.CompareTo(printselectedPath) == 0))
+                if (!printselected || (printselected && printername.CompareTo(printselectedName) == 0))
                 {
                     // see if we really know this printer
                     thisQueue = null;
